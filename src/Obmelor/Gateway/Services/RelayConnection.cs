@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.Net.Sockets;
+using Obmelor.Gateway.Diagnostics;
 
 namespace Obmelor.Gateway.Services;
 
