@@ -40,19 +40,21 @@ public class ConfigurationTests
         Assert.Contains("listen 127.0.0.1:7600 -> upstream 127.0.0.1:7700", output.ToString());
     }
 
-    public static TheoryData<string, Action<GatewayOptions>, string?> Rules => new()
+    public static TheoryData<Action<GatewayOptions>, string?> Rules => new()
     {
-        { "self-route on a literal address", o => o.UpstreamPort = o.ListenPort, "own listener" },
-        { "self-route on a wildcard listener", o => { o.ListenAddress = "0.0.0.0"; o.UpstreamPort = o.ListenPort; }, "own listener" },
-        { "health port on the listen port", o => o.HealthPort = o.ListenPort, "HealthPort collides" },
-        { "no drain", o => o.DrainTimeoutSeconds = 0, null },
-        { "negative drain", o => o.DrainTimeoutSeconds = -1, "DrainTimeoutSeconds must be zero or greater" },
-        { "copy buffer over the cap", o => o.CopyBufferBytes = GatewayOptions.MaxCopyBufferBytes + 1, "byte cap" },
+        // Self-route on a literal address, then on a wildcard listener.
+        { o => o.UpstreamPort = o.ListenPort, "own listener" },
+        { o => { o.ListenAddress = "0.0.0.0"; o.UpstreamPort = o.ListenPort; }, "own listener" },
+        { o => o.HealthPort = o.ListenPort, "HealthPort collides" },
+        // A drain of zero is allowed, a negative one is not.
+        { o => o.DrainTimeoutSeconds = 0, null },
+        { o => o.DrainTimeoutSeconds = -1, "DrainTimeoutSeconds must be zero or greater" },
+        { o => o.CopyBufferBytes = GatewayOptions.MaxCopyBufferBytes + 1, "byte cap" },
     };
 
     [Theory]
     [MemberData(nameof(Rules))]
-    public void Validate_applies_each_rule(string rule, Action<GatewayOptions> change, string? expected)
+    public void Validate_applies_each_rule(Action<GatewayOptions> change, string? expected)
     {
         var options = new GatewayOptions
         {
@@ -73,6 +75,5 @@ public class ConfigurationTests
         {
             Assert.Contains(expected, Assert.Single(errors));
         }
-        Assert.NotNull(rule);
     }
 }
