@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text.Json;
 using Obmelor.Gateway.Diagnostics;
@@ -27,6 +28,8 @@ public class DiagnosticsTests
     [Fact]
     public async Task Readiness_is_503_once_a_probe_finds_the_upstream_not_listening()
     {
+        // A culture whose date separator is not "/" must not change the timestamp's form.
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         await using var gateway = new TestGateway();
         gateway.Upstream.Stop();
         await gateway.StartAsync();
@@ -44,6 +47,7 @@ public class DiagnosticsTests
         Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
         Assert.Equal("not-ready", body.GetProperty("status").GetString());
         Assert.False(body.GetProperty("upstreamReachable").GetBoolean());
+        Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\dZ$", body.GetProperty("upstreamCheckedAt").GetString());
     }
 
     [Theory]

@@ -144,12 +144,12 @@ public sealed class GatewayHealthService : BackgroundService
             // token, and the filter below tells them apart.
             timeout.CancelAfter(TimeSpan.FromSeconds(_options.ConnectTimeoutSeconds));
             await socket.ConnectAsync(_options.UpstreamHost, _options.UpstreamPort, timeout.Token);
-            return new UpstreamProbe(Succeeded: true, CheckedAt: DateTime.Now, Error: null);
+            return new UpstreamProbe(Succeeded: true, CheckedAt: DateTime.UtcNow, Error: null);
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !stoppingToken.IsCancellationRequested)
         {
             // Only the exception type name is exposed on the endpoint, not its message.
-            return new UpstreamProbe(Succeeded: false, CheckedAt: DateTime.Now, Error: ex.GetType().Name);
+            return new UpstreamProbe(Succeeded: false, CheckedAt: DateTime.UtcNow, Error: ex.GetType().Name);
         }
         catch (OperationCanceledException)
         {
@@ -227,7 +227,8 @@ public sealed class GatewayHealthService : BackgroundService
                     status = ready ? "ready" : "not-ready",
                     listening = _relay.BoundEndpoint is not null,
                     upstreamReachable = probe.Succeeded,
-                    upstreamCheckedAt = probe.CheckedAt?.ToString("yyyy/MM/dd HH:mm:ss"),
+                    // UTC in the invariant "u" form, so the field reads the same under any culture.
+                    upstreamCheckedAt = probe.CheckedAt?.ToString("u"),
                     upstreamError = probe.Error,
                     note = "A TCP connect does not prove Obmelor is healthy or that an agent " +
                            "would authenticate.",
