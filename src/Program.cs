@@ -42,7 +42,7 @@ internal class Program
         var options = new GatewayOptions();
         // Options are bound once into a plain instance and registered as a singleton, so
         // configuration edits made after startup are not seen.
-        builder.Configuration.GetSection("Gateway").Bind(options);
+        builder.Configuration.GetSection(GatewayOptions.SectionName).Bind(options);
 
         // --validate checks the configuration and exits without starting the
         // host; otherwise validation runs in StartAsync, where a bad value
