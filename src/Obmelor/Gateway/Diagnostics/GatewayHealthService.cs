@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Obmelor.Gateway.Configuration;
@@ -89,7 +90,7 @@ public sealed class GatewayHealthService : BackgroundService
             {
                 host = "+";
             }
-            else if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+            else if (ip.AddressFamily == AddressFamily.InterNetworkV6)
             {
                 host = $"[{ip}]";
             }
@@ -135,8 +136,7 @@ public sealed class GatewayHealthService : BackgroundService
     {
         // This is a fresh socket for each probe, disposed on return. The connection is opened and
         // dropped, and no bytes are sent.
-        using var socket = new System.Net.Sockets.Socket(
-            System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+        using var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
         try
         {
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
@@ -254,7 +254,7 @@ public sealed class GatewayHealthService : BackgroundService
     private static void WriteJson(HttpListenerContext context, int status, object body)
     {
         WriteText(context, status,
-            System.Text.Json.JsonSerializer.Serialize(body), "application/json");
+            JsonSerializer.Serialize(body), "application/json");
     }
 
     private static void WriteText(HttpListenerContext context, int status, string body, string contentType)
