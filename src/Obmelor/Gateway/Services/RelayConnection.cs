@@ -31,18 +31,18 @@ internal static class RelayConnection
     {
         // One linked source cancels both pumps, whether the trigger is a fault, an expired grace
         // window or shutdown through stoppingToken.
-        using var faulted = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
+        using var stopPumps = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
         var toUpstream = PumpAsync(
-            downstream, upstream, bufferSize, metrics.BytesRelayedToUpstream, faulted.Token);
+            downstream, upstream, bufferSize, metrics.BytesRelayedToUpstream, stopPumps.Token);
         var toDownstream = PumpAsync(
-            upstream, downstream, bufferSize, metrics.BytesRelayedToDownstream, faulted.Token);
+            upstream, downstream, bufferSize, metrics.BytesRelayedToDownstream, stopPumps.Token);
 
         var first = await Task.WhenAny(toUpstream, toDownstream);
         // A pump faults only on a transport error, because cancellation and end-of-stream both
         // return normally. A fault therefore cancels the other direction at once, with no grace.
         if (first.IsFaulted)
         {
-            faulted.Cancel();
+            stopPumps.Cancel();
         }
 
         var second = first == toUpstream ? toDownstream : toUpstream;
@@ -51,7 +51,7 @@ internal static class RelayConnection
         // also returns early and the relay is cancelled.
         if (!first.IsFaulted && await Task.WhenAny(second, Task.Delay(halfCloseGrace, stoppingToken)) != second)
         {
-            faulted.Cancel();
+            stopPumps.Cancel();
         }
 
         try
